@@ -209,7 +209,7 @@ namespace plugins
                 xd.LoadXml(resposta);
                 XmlNodeList nodes = xd.GetElementsByTagName("Numero", "*");
 
-                string caminho = "lotes\\" + envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "\\";
+                string caminho = Path.Combine("lotes", envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item);
                 if (!Directory.Exists(caminho))
                 {
                     Directory.CreateDirectory(caminho);
@@ -218,7 +218,7 @@ namespace plugins
                 arquivo = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." +
                           long.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString() + "." +
                           envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-                StreamWriter streamWriter = new StreamWriter(caminho + "\\" + arquivo);
+                StreamWriter streamWriter = new StreamWriter(Path.Combine(caminho, arquivo));
                 streamWriter.WriteLine(nodes[0].InnerText);
                 streamWriter.Close();
             }
@@ -330,7 +330,7 @@ namespace plugins
 
                     if (niNota != "")
                     {
-                        string caminho = "lotes\\" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "\\";
+                        string caminho = Path.Combine("lotes", envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                         if (!Directory.Exists(caminho))
                         {
                             Directory.CreateDirectory(caminho);
@@ -341,8 +341,8 @@ namespace plugins
                         {
                             string arquivo;
 
-                            arquivo = caminho + "\\" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." +
-                                    nfse[0].ChildNodes[0].InnerText + "." + nfse[0].ChildNodes[1].InnerText;
+                            arquivo = Path.Combine(caminho, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." +
+                                    nfse[0].ChildNodes[0].InnerText + "." + nfse[0].ChildNodes[1].InnerText);
                             StreamWriter streamWriter = new StreamWriter(arquivo);
                             streamWriter.WriteLine(niNota);
                             streamWriter.Close();
@@ -1151,7 +1151,7 @@ namespace plugins
         }
         private string BuscaNFporRPS(string cnpj, string numRps, string serRps)
         {
-            string arquivo = "lotes\\" + cnpj + "\\" + cnpj + "." + numRps + "." + serRps;
+            string arquivo = Path.Combine("lotes", cnpj, cnpj + "." + numRps + "." + serRps);
             string resposta = "";
             if (System.IO.File.Exists(arquivo))
             {

@@ -106,7 +106,7 @@ namespace servidor_nfse
                     return Mensagem(tagResposta, "ListaMensagemRetorno", "E2", "Assinatura digital inválida", "Assine o XML com o certificado do prestador.");
                 }
             }
-            string cnpj = Busca(envio, "CpfCnpj").InnerText;
+            string cnpj = Busca(envio, "CpfCnpj").InnerText.Trim();
             switch (operacao.LocalName)
             {
                 case "recepcionarLoteRpsSincrono": return RecepcionarLote(envio, cnpj, tagResposta);
