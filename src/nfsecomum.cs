@@ -27,7 +27,7 @@ namespace nfsecomum
     /// </summary>
     public static class Log
     {
-        public const string ARQUIVO = "integrador.log";
+        private const string ARQUIVO = "integrador.log";
         private static readonly object trava = new object();
 
         public static void WriteLine(string texto)
