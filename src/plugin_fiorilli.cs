@@ -701,6 +701,7 @@ namespace plugins
                 {
                     Log.WriteLine("Erro: " + ex.ToString());
                     Log.WriteLine("É permitido apenas tipos numérico para a TAG AliquotaDecimais, não é permitido espaço ou caracteres!");
+                    dest4.Aliquota = decimal.Parse(orig5.Aliquota.ToString("########0.00"));
                 }
 
                 if (dest.OptanteSimplesNacional.Equals(1))
@@ -1076,7 +1077,7 @@ namespace plugins
             {
                 //Utilizado o TLS
                 ServicePointManager.Expect100Continue = false;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
 
             Log.WriteLine("url: " + url + " - operacao: " + operacao);
@@ -1147,7 +1148,7 @@ namespace plugins
 
             XmlNodeList defResp = rd.GetElementsByTagName(TagResposta, "*");
             Log.WriteLine("resposta convertida " + "<TagResposta>: " + TagResposta + "\n" + resposta);
-            return defResp[0].OuterXml;
+            return defResp.Count > 0 ? defResp[0].OuterXml : resposta;
         }
         private string BuscaNFporRPS(string cnpj, string numRps, string serRps)
         {

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using nfsecomum;
 using Xunit;
@@ -45,13 +49,13 @@ namespace plugins.Testes
             return resposta;
         }
 
-        private string ConsultarRps(int numeroRps, string senha = ServidorNfse.SENHA)
+        private string ConsultarRps(int numeroRps, string senha = ServidorNfse.SENHA, string url = null)
         {
             nfsetipos.BeltaroConsultarNfseRpsEnvio envio = Entradas.Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>("consultarrps.xml");
             envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = numeroRps.ToString();
             envio.Credenciais.Senha = senha;
             string resposta = "";
-            plugin.BeltaroConsultarNfseRps(envio, servidor.Url, servidor.Certificado, ref resposta);
+            plugin.BeltaroConsultarNfseRps(envio, url ?? servidor.Url, servidor.Certificado, ref resposta);
             return resposta;
         }
 
@@ -81,6 +85,7 @@ namespace plugins.Testes
             Assert.NotEmpty(Valor(resposta, "DataRecebimento"));
             Assert.DoesNotContain(".", Valor(resposta, "Protocolo"));
             Assert.Equal(NumeroNfseDoRps(101), Valor(ConsultarRps(101), "Numero"));
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
         }
 
         [Fact]
@@ -170,6 +175,29 @@ namespace plugins.Testes
             string nfseDesconhecida = Cancelar("202600000999999");
             Assert.DoesNotContain("NfseCancelamento", nfseDesconhecida);
             Assert.Equal("E79", Valor(nfseDesconhecida, "Codigo"));
+        }
+
+        [Fact]
+        public void FalhaSemCodigoMotivoEDetalheChegaComoMensagemRetorno()
+        {
+            TcpListener porta = new TcpListener(IPAddress.Loopback, 0);
+            porta.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/";
+            porta.Stop();
+            HttpListener falho = new HttpListener();
+            falho.Prefixes.Add(url);
+            falho.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext contexto = falho.GetContext();
+                byte[] bytes = Encoding.UTF8.GetBytes("<S:Envelope xmlns:S=\"http://schemas.xmlsoap.org/soap/envelope/\"><S:Body><S:Fault><faultcode>S:Server</faultcode>" +
+                                                      "<faultstring>Erro interno</faultstring></S:Fault></S:Body></S:Envelope>");
+                contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                contexto.Response.Close();
+            });
+            string resposta = ConsultarRps(501, url: url);
+            falho.Stop();
+            Assert.Equal("E99", Valor(resposta, "Codigo"));
         }
 
         [Fact]
