@@ -18,12 +18,18 @@ namespace plugins.Testes
         public readonly X509Certificate2 Certificado;
         private readonly Process processo;
 
-        public ServidorNfse()
+        public static string UrlLivre()
         {
             TcpListener porta = new TcpListener(IPAddress.Loopback, 0);
             porta.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/";
+            string url = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/";
             porta.Stop();
+            return url;
+        }
+
+        public ServidorNfse()
+        {
+            Url = UrlLivre();
 
             if (Directory.Exists("lotes"))
             {

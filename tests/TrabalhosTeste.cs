@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
@@ -180,10 +179,7 @@ namespace plugins.Testes
         [Fact]
         public void FalhaSemCodigoMotivoEDetalheChegaComoMensagemRetorno()
         {
-            TcpListener porta = new TcpListener(IPAddress.Loopback, 0);
-            porta.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)porta.LocalEndpoint).Port + "/";
-            porta.Stop();
+            string url = ServidorNfse.UrlLivre();
             HttpListener falho = new HttpListener();
             falho.Prefixes.Add(url);
             falho.Start();
