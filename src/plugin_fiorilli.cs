@@ -1068,8 +1068,8 @@ namespace plugins
 
             Log.WriteLine("Soap: \n" + xml.Replace("<password>" + password + "</password>", "<password>***</password>"));
 
-            string despativarProtocolo = Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpj, "DesativaProtocolo");
-            if (despativarProtocolo.Equals("sim"))
+            string desativaProtocolo = Funcoes.FunGenericas.BuscaComplementosConfigurador(cnpj, "DesativaProtocolo");
+            if (desativaProtocolo.Equals("sim"))
             {
                 Log.WriteLine("Protocolo Desativado");
             }
